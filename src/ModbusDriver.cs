@@ -312,7 +312,7 @@ namespace EvreNo
                 throw new ApplicationException(_errorStatus.Message);
             if (isJoin == false)
             {
-                GenerateDeviceIsNotResponding();
+                GenerateDeviceIsNotResponding(writeThread);
                 writeThread.Abort();
             }
         }
@@ -350,7 +350,7 @@ namespace EvreNo
                 throw new ApplicationException(_errorStatus.Message);
             if (isJoin == false)
             {
-                GenerateDeviceIsNotResponding();
+                GenerateDeviceIsNotResponding(readThread);
                 readThread.Abort();
             }
             // This is the raw long. The public Read methods cast it back to their own type.
@@ -376,11 +376,13 @@ namespace EvreNo
         /// <summary>
         /// Disconnect and Connect run before the throw, so the caller receives the error with the
         /// port already reopened. If either one throws, that exception is raised instead of the
-        /// message.
+        /// message. Closing the port ends the worker's blocked call; the worker is awaited so that
+        /// its late error cannot reach the next call.
         /// </summary>
-        private void GenerateDeviceIsNotResponding()
+        private void GenerateDeviceIsNotResponding(Thread worker)
         {
             Disconnect();
+            worker.Join(TimeOut);
             Connect();
             throw new ApplicationException(DeviceIsNotRespondingMessage);
 
