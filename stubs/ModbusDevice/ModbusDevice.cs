@@ -73,20 +73,23 @@ namespace EvreNo
         }
 
         /// <summary>
-        /// Waits for a first byte, then takes bytes until the line stays silent for FrameGap.
+        /// Waits for a first byte, then takes bytes until the line stays silent for FrameGap. The
+        /// silence is watched with Sleep and BytesToRead, as a read timeout runs on the thread pool's
+        /// timer and comes late when the pool is busy.
         /// </summary>
         private byte[] ReadFrame()
         {
             var frame = new List<byte>();
-            _serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
             frame.Add((byte)_serialPort.ReadByte());
-            _serialPort.ReadTimeout = FrameGap;
-            try
+            int available;
+            do
             {
-                while (true)
+                Thread.Sleep(FrameGap);
+                available = _serialPort.BytesToRead;
+                for (int i = 0; i < available; i++)
                     frame.Add((byte)_serialPort.ReadByte());
             }
-            catch (TimeoutException) { }
+            while (available > 0);
             return frame.ToArray();
         }
 
