@@ -262,7 +262,7 @@ namespace EvreNo
                                       byte deviceAddress,
                                       ushort registerAddress)
         {
-            var result = (long)0;
+            long result = 0;
             lock (this)
             {
                 switch (valueType)

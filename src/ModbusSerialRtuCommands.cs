@@ -344,7 +344,7 @@ namespace EvreNo
         /// </summary>
         private static UInt32 TwoRegisterToUInt32(ushort[] registers)
         {
-            return Convert.ToUInt32(registers[0] * 65536u + registers[1]);
+            return registers[0] * 65536u + registers[1];
         }
 
         /// <summary>
