@@ -173,8 +173,7 @@ namespace EvreNo
             var registerData = new RegisterData(slaveAddress, 
                                                 registerAddress, 
                                                 ValueTypes.Byte);
-            var value = StartAsyncReading(registerData);
-            return (byte)value;
+            return (byte)StartAsyncReading(registerData);
         }
 
         public ushort ReadUInt16_HoldingRegisters(byte slaveAddress, 
@@ -183,8 +182,7 @@ namespace EvreNo
             var registerData = new RegisterData(slaveAddress, 
                                                 registerAddress, 
                                                 ValueTypes.UInt16);
-            var value = StartAsyncReading(registerData);
-            return (ushort)value;
+            return (ushort)StartAsyncReading(registerData);
         }
 
         public UInt32 ReadUInt32_HoldingRegisters(byte slaveAddress, 
@@ -193,8 +191,7 @@ namespace EvreNo
             var registerData = new RegisterData(slaveAddress, 
                                                 registerAddress,
                                                 ValueTypes.UInt32);
-            var value = StartAsyncReading(registerData);
-            return (UInt32)value;
+            return (UInt32)StartAsyncReading(registerData);
         }
 
         public int ReadInt32_HoldingRegisters(byte slaveAddress, 
@@ -203,8 +200,7 @@ namespace EvreNo
             var registerData = new RegisterData(slaveAddress, 
                                                 registerAddress, 
                                                 ValueTypes.Int32);
-            var value = StartAsyncReading(registerData);
-            return (int)value;
+            return (int)StartAsyncReading(registerData);
         }
 
         #region - HelperMethods -

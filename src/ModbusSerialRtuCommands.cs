@@ -376,8 +376,7 @@ namespace EvreNo
         {
             var unsignedValue = TwoRegisterToUInt32(registers);
             string binSignedValue = Convert.ToString(unsignedValue, 2);
-            Int32 signedValue = Convert.ToInt32(binSignedValue, 2);
-            return signedValue;
+            return Convert.ToInt32(binSignedValue, 2);
         }
 
         /// <summary>
@@ -389,8 +388,7 @@ namespace EvreNo
         {
             string binSignedValue = Convert.ToString(signedValue, 2);
             uint unsignedValue = Convert.ToUInt32(binSignedValue, 2);
-            ushort[] registers = UInt32ToTwoRegister(unsignedValue);
-            return registers;
+            return UInt32ToTwoRegister(unsignedValue);
         }
 
         #endregion
@@ -409,12 +407,11 @@ namespace EvreNo
             var message = "Info: " +
                             "[value: {0} | slave address: {1} | " +
                             "register address {2} | type: {3}]";
-            string result = String.Format(message,
-                                          value, 
-                                          slaveAddress, 
-                                          registerAddress, 
-                                          valueType);
-            return result;
+            return String.Format(message,
+                                 value, 
+                                 slaveAddress, 
+                                 registerAddress, 
+                                 valueType);
         }
 
         private static string GenLogMessage(byte slaveAddress, 
@@ -424,11 +421,10 @@ namespace EvreNo
                 var message = "Info: " +
                                 "[slave address: {0} | " +
                                 "register address {1} | type: {2}]";
-            string result = String.Format(message, 
-                                          slaveAddress,
-                                          registerAddress, 
-                                          valueType);
-            return result;
+            return String.Format(message, 
+                                 slaveAddress,
+                                 registerAddress, 
+                                 valueType);
         }
         #endregion
     }
