@@ -354,7 +354,7 @@ namespace EvreNo
         private static ushort[] UInt32ToTwoRegister(UInt32 value)
         {
             ushort[] registers = new ushort[2];
-            if (value > 65535)
+            if (value > ushort.MaxValue)
             {
                 registers[0] = (ushort)(value / 65536);
                 registers[1] = (ushort)(value % 65536); 

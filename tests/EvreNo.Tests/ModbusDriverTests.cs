@@ -5,7 +5,7 @@ using Xunit;
 namespace EvreNo
 {
     /// <summary>
-    /// Each job of the driver, through the public ModbusDriver to the stand-in device over socat.
+    /// Each public operation of the driver, through ModbusDriver to the stand-in device over socat.
     /// </summary>
     public class ModbusDriverTests : IClassFixture<SerialLines>, IDisposable
     {
